@@ -627,7 +627,7 @@ namespace SH {
 			if (phase != Phase.Playing && phase != Phase.Connecting && phase != Phase.Leaving) return;
 			if (!lobbyPage) {
 				if (phase == Phase.Leaving) return;
-				var roomHandler = PhotonSession.RoomUI();
+				var roomHandler = (Component)PhotonSession.RoomUI();
 				if (!(bool)IsOpen.GetValue(roomHandler, null)) return;
 				var group = roomHandler.transform.Find("Main/Group");
 				if (!group) return;
