@@ -10,7 +10,7 @@ namespace Tests
     {
         /// <summary>
         /// Job 1: with RoundsWithFriends 2.2.2 present the chainloader loads the plug-in, and its
-        /// Awake patches the game and logs that hosting is enabled.
+        /// Awake runs through to the log line that says hosting is enabled.
         /// </summary>
         [Fact]
         public void LoadsWithRoundsWithFriends()
