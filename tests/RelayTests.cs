@@ -31,6 +31,7 @@ namespace Tests
             server.ReceiveTimeout = 5000;
             int port = ((IPEndPoint)server.LocalEndPoint).Port;
 
+            // The host is the current user; the guest acts through SteamWorld.As.
             using var hostRoom = new SteamRoom(lobby, host, port, true);
             SteamRoom guestRoom = null;
             SteamWorld.As(guest, () => guestRoom = new SteamRoom(lobby, host, port, false));
@@ -38,11 +39,11 @@ namespace Tests
             using var route = new GuestRoute(client, port);
             Assert.True(client.ConnectUsingSettings(SessionSettings.Local(port)));
             SteamAPI.RunCallbacks();
-            SteamWorld.As(host, () => hostRoom.Tick(null));
+            hostRoom.Tick(null);
             SteamAPI.RunCallbacks();
             Assert.True(guestRoom.Connected);
             SteamWorld.As(guest, () => guestRoom.Tick(route));
-            SteamWorld.As(host, () => hostRoom.Tick(null));
+            hostRoom.Tick(null);
 
             var buffer = new byte[64];
             EndPoint from = new IPEndPoint(IPAddress.Any, 0);
@@ -52,7 +53,7 @@ namespace Tests
             for (int i = 0; i < 100 && client.State != ClientState.ConnectedToMasterServer; i++)
             {
                 System.Threading.Thread.Sleep(10);
-                SteamWorld.As(host, () => hostRoom.Tick(null));
+                hostRoom.Tick(null);
                 SteamWorld.As(guest, () => guestRoom.Tick(route));
                 client.Service();
             }
