@@ -142,6 +142,9 @@ namespace ExitGames.Client.Photon
             if (!base.Connect()) return false;
             socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
             socket.Connect(IPAddress.Parse(ServerIpAddress), ServerPort);
+            // Non-blocking, so Receive returns at once and a refusal (ICMP port unreachable)
+            // surfaces as its error.
+            socket.Blocking = false;
             State = PhotonSocketState.Connected;
             peerBase.OnConnect();
             return true;
@@ -164,12 +167,8 @@ namespace ExitGames.Client.Photon
         public override PhotonSocketError Receive(out byte[] data)
         {
             data = null;
-            try
-            {
-                if (!socket.Poll(0, SelectMode.SelectRead)) return PhotonSocketError.NoData;
-                data = new byte[socket.Receive(buffer)];
-            }
-            catch (SocketException) { return PhotonSocketError.Exception; }
+            try { data = new byte[socket.Receive(buffer)]; }
+            catch (SocketException e) { return e.SocketErrorCode == SocketError.WouldBlock ? PhotonSocketError.NoData : PhotonSocketError.Exception; }
             Buffer.BlockCopy(buffer, 0, data, 0, data.Length);
             return PhotonSocketError.Success;
         }
@@ -399,6 +398,17 @@ namespace Photon.Pun
             CrcCheckEnabled = true;
             IsMessageQueueRunning = true;
             new GameObject("PhotonMono").AddComponent<PhotonHandler>();
+        }
+
+        /// <summary>
+        /// Stand-in only: runs the action as another game's PUN, with that client as the current.
+        /// </summary>
+        public static void As(LoadBalancingClient client, Action action)
+        {
+            LoadBalancingClient before = NetworkingClient;
+            NetworkingClient = client;
+            try { action(); }
+            finally { NetworkingClient = before; }
         }
     }
 
