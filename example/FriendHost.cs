@@ -1,0 +1,54 @@
+using System;
+using System.Net.Sockets;
+using Luxon;
+using Photon.Realtime;
+using SH;
+using Steamworks;
+
+namespace Example
+{
+    /// <summary>
+    /// Another Steam user's SelfHosting host side: the server stand-in on free loopback ports with
+    /// a room of 8 that their Photon client creates and stays in, and a host SteamRoom toward it
+    /// in their lobby, ticked each frame as their plug-in would.
+    /// </summary>
+    public sealed class FriendHost : IDisposable
+    {
+        public static readonly CSteamID User = new CSteamID(76561198000000002);
+        public readonly LoadBalancingClient Client = new LoadBalancingClient();
+        public readonly string Room = Guid.NewGuid().ToString("N");
+        public readonly int Port;
+        private readonly LuxonServer server;
+        private readonly SteamRoom link;
+
+        public FriendHost(CSteamID lobby)
+        {
+            var random = new Random();
+            while (server == null)
+            {
+                // A base port and the two after it, all below 45000.
+                Port = random.Next(35000, 44998);
+                try { server = new LuxonServer(Port); }
+                catch (SocketException) { }
+            }
+            SteamRoom opened = null;
+            SteamWorld.As(User, () => opened = new SteamRoom(lobby, User, Port, true));
+            link = opened;
+            Client.ConnectUsingSettings(SessionSettings.Local(Port));
+        }
+
+        public void Tick()
+        {
+            Client.Service();
+            if (Client.State == ClientState.ConnectedToMasterServer) Client.OpCreateRoom(new EnterRoomParams { RoomName = Room, RoomOptions = SessionSettings.Options() });
+            SteamWorld.As(User, () => link.Tick(null));
+        }
+
+        public void Dispose()
+        {
+            SteamWorld.As(User, link.Dispose);
+            Client.Disconnect();
+            server.Dispose();
+        }
+    }
+}
