@@ -23,18 +23,26 @@ namespace Example
 
         public FriendHost(CSteamID lobby)
         {
-            var random = new Random();
-            while (server == null)
-            {
-                // A base port and the two after it, all below 45000.
-                Port = random.Next(35000, 44998);
-                try { server = new LuxonServer(Port); }
-                catch (SocketException) { }
-            }
+            server = Serve(out Port);
             SteamRoom opened = null;
             SteamWorld.As(User, () => opened = new SteamRoom(lobby, User, Port, true));
             link = opened;
             Client.ConnectUsingSettings(SessionSettings.Local(Port));
+        }
+
+        /// <summary>
+        /// The server stand-in on a random base port and the two after it, all below 45000,
+        /// tried again while one of them is taken.
+        /// </summary>
+        public static LuxonServer Serve(out int port)
+        {
+            var random = new Random();
+            while (true)
+            {
+                port = random.Next(35000, 44998);
+                try { return new LuxonServer(port); }
+                catch (SocketException) { }
+            }
         }
 
         public void Tick()

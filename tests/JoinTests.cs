@@ -1,11 +1,5 @@
 using System;
-using System.IO;
-using System.Net.Sockets;
-using System.Threading;
-using BepInEx.Bootstrap;
-using Luxon;
 using Photon.Pun;
-using Photon.Realtime;
 using SH;
 using Steamworks;
 using UnityEngine;
@@ -16,64 +10,88 @@ namespace Tests
     public class JoinTests
     {
         /// <summary>
-        /// Job 5: a friend hosts with their own PhotonSession on a running server stand-in and a
-        /// host SteamRoom; their invite makes the loaded plug-in join that room through
-        /// GuestRoute and the Steam stand-in, and both sides count two players.
+        /// Job 5: a friend hosts a room of 8 on a running server stand-in with a host SteamRoom;
+        /// their invite makes the loaded plug-in join that room through GuestRoute and the Steam
+        /// stand-in, and both sides count two players.
         /// </summary>
         [Fact]
         public void InviteJoinsTheFriendsRoom()
         {
-            var output = new StringWriter();
-            Console.SetOut(output);
-            Game.Start(false);
-            Chainloader.Load(typeof(RWF.RWFMod));
-            Chainloader.Load(typeof(SelfHosting));
-            var random = new Random();
-            LuxonServer server = null;
-            int port = 0;
-            while (server == null)
-            {
-                port = random.Next(35000, 44998);
-                try { server = new LuxonServer(port); }
-                catch (SocketException) { }
-            }
-            using var running = server;
+            var log = Play.Start(false);
+            using var friend = Play.Host(out CSteamID lobby);
+            Assert.Equal(friend.Room, friend.Client.CurrentRoom.Name);
+            Assert.Equal(8, friend.Client.CurrentRoom.MaxPlayers);
 
-            CSteamID friend = new CSteamID(76561198000000002), lobby = CSteamID.Nil;
-            SteamWorld.As(friend, () => CallResult<LobbyCreated_t>.Create((created, failed) => lobby = new CSteamID(created.m_ulSteamIDLobby))
-                .Set(SteamMatchmaking.CreateLobby(ELobbyType.k_ELobbyTypePrivate, 8)));
-            SteamAPI.RunCallbacks();
-            string room = Guid.NewGuid().ToString("N");
-            var client = new LoadBalancingClient();
-            PhotonSession hosting = null;
-            PhotonNetwork.As(client, () => hosting = new PhotonSession(port, room, true));
-            using var session = hosting;
-            SteamRoom link = null;
-            SteamWorld.As(friend, () => link = new SteamRoom(lobby, friend, port, true));
-            using var transport = link;
-            for (int i = 0; i < 100 && !client.InRoom; i++) Frame(client, session, friend, transport);
-            Assert.Equal(room, client.CurrentRoom.Name);
-            Assert.Equal(8, client.CurrentRoom.MaxPlayers);
-            SteamWorld.As(friend, () => SteamMatchmaking.SetLobbyData(lobby, LobbyRules.Key, LobbyRules.Encode(friend.m_SteamID, port, room)));
-
-            SteamWorld.Invite(lobby, friend);
-            for (int i = 0; i < 200 && !(PhotonNetwork.InRoom && client.CurrentRoom.PlayerCount == 2); i++) Frame(client, session, friend, transport);
-            Assert.Contains("Joined the host via Steam", output.ToString());
+            Play.Invite(lobby, LobbyRules.Encode(Play.Friend.m_SteamID, friend.Port, friend.Room), friend);
+            Play.Frames(friend, () => PhotonNetwork.InRoom && friend.Client.CurrentRoom.PlayerCount == 2);
+            Assert.Contains("Joined the host via Steam", log.ToString());
+            Assert.Equal(lobby, Play.GameLobby().CurrentLobby);
             Assert.Equal(typeof(SteamSocket), PhotonNetwork.NetworkingClient.LoadBalancingPeer.SocketImplementationConfig[ExitGames.Client.Photon.ConnectionProtocol.Udp]);
-            Assert.Equal(room, PhotonNetwork.CurrentRoom.Name);
+            Assert.Equal(friend.Room, PhotonNetwork.CurrentRoom.Name);
             Assert.Equal(2, PhotonNetwork.CurrentRoom.PlayerCount);
-            Assert.Equal(2, client.CurrentRoom.PlayerCount);
+            Assert.Equal(2, friend.Client.CurrentRoom.PlayerCount);
         }
 
         /// <summary>
-        /// One frame of both games: the friend's PUN and SteamRoom, then this game's.
+        /// A lobby without the key is the game's own; invalid data leaves the lobby with a
+        /// notice; a repeated enter of the lobby in use changes nothing.
         /// </summary>
-        private static void Frame(LoadBalancingClient client, PhotonSession session, CSteamID friend, SteamRoom transport)
+        [Fact]
+        public void EnterLobbyTakesOnlyValidData()
         {
-            Thread.Sleep(5);
-            PhotonNetwork.As(client, () => { client.Service(); session.Tick(); });
-            SteamWorld.As(friend, () => transport.Tick(null));
-            Engine.Frame();
+            var log = Play.Start(false);
+            CSteamID plain = Play.Lobby();
+            Play.Invite(plain, null);
+            Assert.Contains("[Game] Entered lobby " + plain, log.ToString());
+
+            CSteamID invalid = Play.Lobby();
+            Play.Invite(invalid, "1/40000/abc");
+            Assert.False(Play.Member(invalid));
+            GameObject.Find("SelfHostingSetup").GetComponent<ListMenuPage>().Open();
+            Play.Frame();
+            Assert.Equal("Return to the main menu and try again.", Play.Text(Play.Page().Find("SelfHostingStatus")));
+
+            CSteamID pending = Play.Pending();
+            Assert.Equal("Connecting via Steam...", Play.Text(Play.Page().Find("SelfHostingStatus")));
+            Play.GameLobby().OnLobbyEnter(new LobbyEnter_t { m_ulSteamIDLobby = pending.m_SteamID, m_EChatRoomEnterResponse = (uint)EChatRoomEnterResponse.k_EChatRoomEnterResponseSuccess }, false);
+            Play.Frame();
+            Assert.True(Play.Member(pending));
+            Assert.Equal("Connecting via Steam...", Play.Text(Play.Page().Find("SelfHostingStatus")));
+        }
+
+        /// <summary>
+        /// Job 8: while a session runs, a new invite is refused with a notice and the game's
+        /// join-failure handler is skipped.
+        /// </summary>
+        [Fact]
+        public void BusyRefusesInvites()
+        {
+            var log = Play.Start(true);
+            Play.Pending();
+            CSteamID other = Play.Lobby();
+            Play.Invite(other, null);
+            Assert.False(Play.Member(other));
+            Assert.Equal("Выйди из текущей комнаты и прими приглашение ещё раз.", Play.Text(Play.Page().Find("SelfHostingStatus")));
+            NetworkConnectionHandler.instance.OnJoinRoomFailed(32758, "refused");
+            Assert.DoesNotContain("[Game] Join room failed", log.ToString());
+        }
+
+        /// <summary>
+        /// A phase that passes its limit, here Linking's 32 s, ends the session and leaves the
+        /// lobby.
+        /// </summary>
+        [Fact]
+        public void PhaseTimeoutEndsTheSession()
+        {
+            var log = Play.Start(false);
+            CSteamID lobby = Play.Pending();
+            UnityEngine.Time.Advance(33);
+            Play.Frame();
+            Play.Frame();
+            Assert.Contains("Время ожидания истекло. Проверь подключение к Steam.", log.ToString());
+            Assert.False(Play.Member(lobby));
+            Assert.Equal(CSteamID.Nil, Play.GameLobby().CurrentLobby);
+            Assert.Equal("Connection failed. Check Steam and the BepInEx log.", Play.Text(Play.Page().Find("SelfHostingStatus")));
         }
     }
 }

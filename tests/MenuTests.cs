@@ -58,5 +58,27 @@ namespace Tests
             GoBack.Press();
             Assert.Same(main, ListMenu.instance.selectedPage);
         }
+
+        /// <summary>
+        /// Job 3: Russian with a Cyrillic font and roundsru's setting on, English once the setting
+        /// is switched off while running, and Russian from a Cyrillic fallback font alone.
+        /// </summary>
+        [Fact]
+        public void TextsFollowFontAndSetting()
+        {
+            Play.Start(true);
+            Transform entry = ListMenu.instance.transform.Find("Main/Group/SelfHostingMenu");
+            Assert.Equal("СВОЙ СЕРВЕР", Caption(entry));
+            Chainloader.PluginInfos["ixderix.rounds.roundsru"].Instance.Config.Bind("Language", "Russian", true).Value = false;
+            Engine.Frame();
+            Assert.Equal("SELF HOSTING", Caption(entry));
+
+            Game.Start(false);
+            TMP_Settings.fallbackFontAssets.Add(new TMP_FontAsset { characters = Game.Cyrillic });
+            Chainloader.Load(typeof(RWF.RWFMod));
+            Chainloader.Load(typeof(SelfHosting));
+            Engine.Frame();
+            Assert.Equal("СВОЙ СЕРВЕР", Caption(ListMenu.instance.transform.Find("Main/Group/SelfHostingMenu")));
+        }
     }
 }
