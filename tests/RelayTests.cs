@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -59,6 +60,61 @@ namespace Tests
             }
             Assert.Equal(ClientState.ConnectedToMasterServer, client.State);
             guestRoom.Dispose();
+        }
+
+        /// <summary>
+        /// The host refuses the owner, a second connection of one user and an eighth guest, drops
+        /// a pending non-member after 2 s, which the guest sees as the lost host, and fails once
+        /// the lobby has another owner.
+        /// </summary>
+        [Fact]
+        public void HostRoomAdmitsOnlyItsGuests()
+        {
+            SteamWorld.Reset();
+            CSteamID host = SteamWorld.User, lobby = CSteamID.Nil;
+            CallResult<LobbyCreated_t>.Create((created, failed) => lobby = new CSteamID(created.m_ulSteamIDLobby))
+                .Set(SteamMatchmaking.CreateLobby(ELobbyType.k_ELobbyTypePrivate, 8));
+            SteamAPI.RunCallbacks();
+            using var hostRoom = new SteamRoom(lobby, host, 40000, true);
+            SteamRoom Connect(CSteamID user)
+            {
+                SteamRoom room = null;
+                SteamWorld.As(user, () => room = new SteamRoom(lobby, host, 40000, false));
+                return room;
+            }
+            string Fault(CSteamID user, SteamRoom room)
+            {
+                SteamAPI.RunCallbacks();
+                return Assert.Throws<System.IO.IOException>(() => SteamWorld.As(user, () => room.Tick(null))).Message;
+            }
+            CSteamID stranger = new CSteamID(76561198000000099);
+            SteamRoom owner = Connect(host), pending = Connect(stranger), retry = Connect(stranger);
+            SteamAPI.RunCallbacks();
+            Assert.Equal("Steam потерял соединение с хостом.", Fault(host, owner));
+            Assert.Equal("Steam потерял соединение с хостом.", Fault(stranger, retry));
+            hostRoom.Tick(null);
+            UnityEngine.Time.Advance(2.1f);
+            hostRoom.Tick(null);
+            Assert.Equal("Steam потерял соединение с хостом.", Fault(stranger, pending));
+
+            var guests = new List<SteamRoom>();
+            for (ulong i = 2; i <= 8; i++)
+            {
+                var guest = new CSteamID(76561198000000000 + i);
+                SteamWorld.As(guest, () => SteamMatchmaking.JoinLobby(lobby));
+                guests.Add(Connect(guest));
+            }
+            SteamAPI.RunCallbacks();
+            hostRoom.Tick(null);
+            SteamAPI.RunCallbacks();
+            Assert.All(guests, guest => Assert.True(guest.Connected));
+            SteamRoom eighth = Connect(stranger);
+            SteamAPI.RunCallbacks();
+            Assert.Equal("Steam потерял соединение с хостом.", Fault(stranger, eighth));
+
+            SteamMatchmaking.LeaveLobby(lobby);
+            UnityEngine.Time.Advance(1);
+            Assert.Equal("Хост покинул лобби.", Assert.Throws<System.IO.IOException>(() => hostRoom.Tick(null)).Message);
         }
     }
 }

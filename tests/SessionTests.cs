@@ -79,5 +79,67 @@ namespace Tests
             Assert.False(PhotonNetwork.IsConnected);
             Assert.False(Play.Member(lobby));
         }
+
+        /// <summary>
+        /// Ticks the session, a guest's through a lane to the server, until it throws.
+        /// </summary>
+        private static string Fault(PhotonSession session, LocalLane lane)
+        {
+            for (int i = 0; i < 200; i++)
+            {
+                System.Threading.Thread.Sleep(5);
+                session.Route?.Flush(lane.Push);
+                lane.Poll(session.Route != null ? session.Route.Push : delegate { });
+                PhotonNetwork.NetworkingClient.Service();
+                try { session.Tick(); }
+                catch (System.IO.IOException e) { return e.Message; }
+            }
+            return null;
+        }
+
+        /// <summary>
+        /// A full room and a refused create surface from Tick with their texts, as does a
+        /// disconnect; Dispose gives the client every setting back.
+        /// </summary>
+        [Fact]
+        public void PhotonSessionFailuresAndRestore()
+        {
+            Play.Start(false);
+            using var server = FriendHost.Serve(out int port);
+            using var lane = new LocalLane(port);
+            var other = new Photon.Realtime.LoadBalancingClient();
+            other.ConnectUsingSettings(SessionSettings.Local(port));
+            for (int i = 0; i < 200 && !other.InRoom; i++)
+            {
+                System.Threading.Thread.Sleep(5);
+                other.Service();
+                if (other.State == Photon.Realtime.ClientState.ConnectedToMasterServer) other.OpCreateRoom(new Photon.Realtime.EnterRoomParams { RoomName = "full", RoomOptions = new Photon.Realtime.RoomOptions { MaxPlayers = 1 } });
+            }
+            var client = PhotonNetwork.NetworkingClient;
+            client.ProxyServerAddress = "proxy";
+            client.AuthValues = new Photon.Realtime.AuthenticationValues("player");
+            PhotonNetwork.IsMessageQueueRunning = false;
+            object Settings() => (client.NameServerHost, client.AppId, client.AppVersion, client.AuthValues, client.AuthMode, client.ServerPortOverrides, client.NameServerPortInAppSettings,
+                client.IsUsingNameServer, client.SerializationProtocol, client.EnableProtocolFallback, client.ProxyServerAddress, client.EnableLobbyStatistics, PhotonNetwork.CrcCheckEnabled, PhotonNetwork.IsMessageQueueRunning);
+            object before = Settings();
+
+            var session = new PhotonSession(port, "full", false);
+            Assert.Equal("Комната заполнена.", Fault(session, lane));
+            session.Dispose();
+            Assert.Equal(before, Settings());
+            Assert.Equal(typeof(ExitGames.Client.Photon.SocketUdp), client.LoadBalancingPeer.SocketImplementationConfig[ExitGames.Client.Photon.ConnectionProtocol.Udp]);
+            PhotonNetwork.Disconnect();
+
+            session = new PhotonSession(port, "full", true);
+            Assert.Equal("Сервер отклонил вход (32766).", Fault(session, lane));
+            session.Dispose();
+            PhotonNetwork.Disconnect();
+
+            session = new PhotonSession(port, Guid.NewGuid().ToString("N"), true);
+            PhotonNetwork.Disconnect();
+            Assert.StartsWith("Соединение прервано.", Fault(session, lane));
+            session.Dispose();
+            other.Disconnect();
+        }
     }
 }
