@@ -125,6 +125,10 @@ namespace Tests
 
             var session = new PhotonSession(port, "full", false);
             Assert.Equal("Комната заполнена.", Fault(session, lane));
+            // Settings the session itself leaves alone are changed too, so each restore shows.
+            client.ProxyServerAddress = "other";
+            client.EnableLobbyStatistics = true;
+            client.SerializationProtocol = ExitGames.Client.Photon.SerializationProtocol.GpBinaryV16;
             session.Dispose();
             Assert.Equal(before, Settings());
             Assert.Equal(typeof(ExitGames.Client.Photon.SocketUdp), client.LoadBalancingPeer.SocketImplementationConfig[ExitGames.Client.Photon.ConnectionProtocol.Udp]);
