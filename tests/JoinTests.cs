@@ -18,12 +18,9 @@ namespace Tests
         public void InviteJoinsTheFriendsRoom()
         {
             var log = Play.Start(false);
-            using var friend = Play.Host(out CSteamID lobby);
+            using var friend = Play.Joined(out CSteamID lobby);
             Assert.Equal(friend.Room, friend.Client.CurrentRoom.Name);
             Assert.Equal(8, friend.Client.CurrentRoom.MaxPlayers);
-
-            Play.Invite(lobby, LobbyRules.Encode(Play.Friend.m_SteamID, friend.Port, friend.Room), friend);
-            Play.Frames(friend, () => PhotonNetwork.InRoom && friend.Client.CurrentRoom.PlayerCount == 2);
             Assert.Contains("Joined the host via Steam", log.ToString());
             Assert.Equal(lobby, Play.GameLobby().CurrentLobby);
             Assert.Equal(typeof(SteamSocket), PhotonNetwork.NetworkingClient.LoadBalancingPeer.SocketImplementationConfig[ExitGames.Client.Photon.ConnectionProtocol.Udp]);
@@ -40,11 +37,11 @@ namespace Tests
         public void EnterLobbyTakesOnlyValidData()
         {
             var log = Play.Start(false);
-            CSteamID plain = Play.Lobby();
+            CSteamID plain = Play.Lobby(Play.Friend);
             Play.Invite(plain, null);
             Assert.Contains("[Game] Entered lobby " + plain, log.ToString());
 
-            CSteamID invalid = Play.Lobby();
+            CSteamID invalid = Play.Lobby(Play.Friend);
             Play.Invite(invalid, "1/40000/abc");
             Assert.False(Play.Member(invalid));
             GameObject.Find("SelfHostingSetup").GetComponent<ListMenuPage>().Open();
@@ -68,7 +65,7 @@ namespace Tests
         {
             var log = Play.Start(true);
             Play.Pending();
-            CSteamID other = Play.Lobby();
+            CSteamID other = Play.Lobby(Play.Friend);
             Play.Invite(other, null);
             Assert.False(Play.Member(other));
             Assert.Equal("Выйди из текущей комнаты и прими приглашение ещё раз.", Play.Text(Play.Page().Find("SelfHostingStatus")));

@@ -36,12 +36,12 @@ namespace Tests
         }
 
         /// <summary>
-        /// A new private lobby of 8 owned by the friend.
+        /// A new private lobby of 8 with its owner.
         /// </summary>
-        public static CSteamID Lobby()
+        public static CSteamID Lobby(CSteamID owner)
         {
             CSteamID lobby = CSteamID.Nil;
-            SteamWorld.As(Friend, () => CallResult<LobbyCreated_t>.Create((created, failed) => lobby = new CSteamID(created.m_ulSteamIDLobby))
+            SteamWorld.As(owner, () => CallResult<LobbyCreated_t>.Create((created, failed) => lobby = new CSteamID(created.m_ulSteamIDLobby))
                 .Set(SteamMatchmaking.CreateLobby(ELobbyType.k_ELobbyTypePrivate, 8)));
             SteamAPI.RunCallbacks();
             return lobby;
@@ -65,7 +65,7 @@ namespace Tests
         /// </summary>
         public static CSteamID Pending()
         {
-            CSteamID lobby = Lobby();
+            CSteamID lobby = Lobby(Friend);
             SteamWorld.As(Friend, () => new SteamRoom(lobby, Friend, 40000, true));
             Invite(lobby, LobbyRules.Encode(Friend.m_SteamID, 40000, Guid.NewGuid().ToString("N")));
             return lobby;
@@ -76,9 +76,21 @@ namespace Tests
         /// </summary>
         public static FriendHost Host(out CSteamID lobby)
         {
-            lobby = Lobby();
+            lobby = Lobby(Friend);
             var friend = new FriendHost(lobby);
             Frames(friend, () => friend.Client.InRoom);
+            return friend;
+        }
+
+        /// <summary>
+        /// The friend's invite to their room, joined until both count two players.
+        /// </summary>
+        public static FriendHost Joined(out CSteamID lobby)
+        {
+            FriendHost friend = Host(out lobby);
+            Invite(lobby, LobbyRules.Encode(Friend.m_SteamID, friend.Port, friend.Room), friend);
+            Frames(friend, () => Photon.Pun.PhotonNetwork.InRoom && friend.Client.CurrentRoom.PlayerCount == 2);
+            Frame(friend);
             return friend;
         }
 

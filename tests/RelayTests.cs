@@ -22,10 +22,7 @@ namespace Tests
         {
             SteamWorld.Reset();
             CSteamID host = SteamWorld.User, guest = new CSteamID(76561198000000002);
-            CSteamID lobby = CSteamID.Nil;
-            CallResult<LobbyCreated_t>.Create((created, failed) => lobby = new CSteamID(created.m_ulSteamIDLobby))
-                .Set(SteamMatchmaking.CreateLobby(ELobbyType.k_ELobbyTypePrivate, 8));
-            SteamAPI.RunCallbacks();
+            CSteamID lobby = Play.Lobby(host);
             SteamWorld.As(guest, () => SteamMatchmaking.JoinLobby(lobby));
             using var server = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
             server.Bind(new IPEndPoint(IPAddress.Loopback, 0));
@@ -71,10 +68,7 @@ namespace Tests
         public void HostRoomAdmitsOnlyItsGuests()
         {
             SteamWorld.Reset();
-            CSteamID host = SteamWorld.User, lobby = CSteamID.Nil;
-            CallResult<LobbyCreated_t>.Create((created, failed) => lobby = new CSteamID(created.m_ulSteamIDLobby))
-                .Set(SteamMatchmaking.CreateLobby(ELobbyType.k_ELobbyTypePrivate, 8));
-            SteamAPI.RunCallbacks();
+            CSteamID host = SteamWorld.User, lobby = Play.Lobby(host);
             using var hostRoom = new SteamRoom(lobby, host, 40000, true);
             SteamRoom Connect(CSteamID user)
             {

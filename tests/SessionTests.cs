@@ -11,18 +11,6 @@ namespace Tests
     public class SessionTests
     {
         /// <summary>
-        /// The friend's invite, joined until both count two players.
-        /// </summary>
-        private static FriendHost Joined(out CSteamID lobby)
-        {
-            FriendHost friend = Play.Host(out lobby);
-            Play.Invite(lobby, LobbyRules.Encode(Play.Friend.m_SteamID, friend.Port, friend.Room), friend);
-            Play.Frames(friend, () => PhotonNetwork.InRoom && friend.Client.CurrentRoom.PlayerCount == 2);
-            Play.Frame(friend);
-            return friend;
-        }
-
-        /// <summary>
         /// Job 7: a guest on RoundsWithFriends' room page sees the session line and LEAVE ROOM, no
         /// invite button; leaving puts the page's buttons back.
         /// </summary>
@@ -30,7 +18,7 @@ namespace Tests
         public void LobbyPageShowsTheSessionAndIsPutBack()
         {
             Play.Start(false);
-            using FriendHost friend = Joined(out CSteamID lobby);
+            using FriendHost friend = Play.Joined(out CSteamID lobby);
             Transform group = Play.Page();
             Assert.Same(RWF.PrivateRoomHandler.instance.transform.Find("Main/Group"), group);
             Assert.Matches(@"^STEAM    /    2 / 8    /    \d+ ms$", Play.Text(group.Find("SelfHostingSession")));
@@ -53,7 +41,7 @@ namespace Tests
         public void NetworkRestartLeavesToIdle()
         {
             Play.Start(false);
-            using FriendHost friend = Joined(out CSteamID lobby);
+            using FriendHost friend = Play.Joined(out CSteamID lobby);
             NetworkConnectionHandler.instance.NetworkRestart();
             Play.Frame(friend);
             Assert.False(PhotonNetwork.IsConnected);
