@@ -172,7 +172,7 @@ namespace SH {
 		static bool EnterLobby(Landfall.Network.ClientSteamLobby __instance, LobbyEnter_t __0, bool __1) {
 			if (!instance || __1 || __0.m_EChatRoomEnterResponse != (uint)EChatRoomEnterResponse.k_EChatRoomEnterResponseSuccess) return true;
 			var id = new CSteamID(__0.m_ulSteamIDLobby);
-			string data = SteamMatchmaking.GetLobbyData(id, "ixderix.selfhosting.1");
+			string data = SteamMatchmaking.GetLobbyData(id, LobbyRules.Key);
 			if (string.IsNullOrEmpty(data)) return true;
 			// A repeated enter event for the lobby already in use is swallowed without restarting
 			// anything.
@@ -309,7 +309,7 @@ namespace SH {
 			if (phase == Phase.Starting && server.Ready) {
 				Transition(Phase.Creating, "Создаём закрытое лобби Steam…", 20);
 				if (creating == null) creating = CallResult<LobbyCreated_t>.Create(Created);
-				creating.Set(SteamMatchmaking.CreateLobby(ELobbyType.k_ELobbyTypePrivate, 8));
+				creating.Set(SteamMatchmaking.CreateLobby(ELobbyType.k_ELobbyTypePrivate, LobbyRules.Limit));
 			}
 			if (transport == null) return;
 			// Before the Photon session exists, the transport ticks with no route.
@@ -324,12 +324,12 @@ namespace SH {
 			if (phase == Phase.Connecting && PhotonNetwork.InRoom) {
 				// Joining any room other than the expected name with eight slots is treated as a
 				// failure.
-				if (PhotonNetwork.CurrentRoom.Name != room || PhotonNetwork.CurrentRoom.MaxPlayers != 8) throw new IOException("Сервер вернул другую комнату.");
+				if (PhotonNetwork.CurrentRoom.Name != room || PhotonNetwork.CurrentRoom.MaxPlayers != LobbyRules.Limit) throw new IOException("Сервер вернул другую комнату.");
 				// Only the host publishes the encoded lobby data and opens the lobby for joins, so
 				// invited guests can read the port and room in EnterLobby.
 				if (host) {
 					string setup = LobbyRules.Encode(SteamUser.GetSteamID().m_SteamID, port, room);
-					if (!SteamMatchmaking.SetLobbyData(lobby, "ixderix.selfhosting.1", setup) || !SteamMatchmaking.SetLobbyJoinable(lobby, true)) throw new IOException("Steam не открыл приглашения.");
+					if (!SteamMatchmaking.SetLobbyData(lobby, LobbyRules.Key, setup) || !SteamMatchmaking.SetLobbyJoinable(lobby, true)) throw new IOException("Steam не открыл приглашения.");
 				}
 				Transition(Phase.Playing, "", 0);
 				Logger.LogInfo(host ? "Private room ready" : "Joined the host via Steam");
@@ -659,7 +659,7 @@ namespace SH {
 			invite.button.gameObject.SetActive(host);
 			// Only the host sees the invite button, and it is clickable only while Playing with
 			// fewer than eight players.
-			invite.button.interactable = host && live && players < 8;
+			invite.button.interactable = host && live && players < LobbyRules.Limit;
 			invite.label.text = Local("ПРИГЛАСИТЬ В STEAM", "INVITE VIA STEAM");
 			exit.label.text = live ? Local("ВЫЙТИ ИЗ КОМНАТЫ", "LEAVE ROOM") : Local("ОТМЕНА", "CANCEL");
 			exit.button.interactable = phase != Phase.Leaving;

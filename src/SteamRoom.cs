@@ -97,7 +97,7 @@ namespace SH
         private bool Member(CSteamID user)
         {
             int count = SteamMatchmaking.GetNumLobbyMembers(lobby);
-            for (int i = 0; i < count && i < 8; i++)
+            for (int i = 0; i < count && i < LobbyRules.Limit; i++)
                 if (SteamMatchmaking.GetLobbyMemberByIndex(lobby, i) == user) return true;
             return false;
         }
@@ -181,7 +181,7 @@ namespace SH
         private static extern void SteamAPI_SteamNetworkingMessage_t_Release(IntPtr message);
 
         private readonly IntPtr[] incoming = new IntPtr[32];
-        private readonly byte[] data = new byte[2049];
+        private readonly byte[] data = new byte[LocalLane.Max + 1];
         /// <summary>
         /// Offset of the size field inside the native message struct, so the length can be read
         /// straight from the pointer.
