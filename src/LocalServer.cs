@@ -59,10 +59,10 @@ namespace SH
 		{
 			if (owner == 0 || string.IsNullOrEmpty(code) || code.Length > 64)
 				return false;
-			string[] c = code.Split('/');
-			Guid e;
+			string[] parts = code.Split('/');
+			Guid room;
 			int port;
-			return c.Length == 3 && int.TryParse(c[1], out port) && port >= 35000 && port < 45000 && Guid.TryParseExact(c[2], "N", out e) && e != Guid.Empty && code == Encode(owner, port, e.ToString("N"));
+			return parts.Length == 3 && int.TryParse(parts[1], out port) && port >= 35000 && port < 45000 && Guid.TryParseExact(parts[2], "N", out room) && room != Guid.Empty && code == Encode(owner, port, room.ToString("N"));
 		}
 		public static bool Accept(bool member, bool duplicate, int guests)
 		{

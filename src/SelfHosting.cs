@@ -56,7 +56,7 @@ namespace SH {
 		/// The handler field is read with GetValue(null), so it is treated as static.
 		/// </summary>
 		static readonly FieldInfo SteamField = AccessTools.Field(typeof(NetworkConnectionHandler), "m_SteamLobby");
-        static readonly MethodInfo SetCurrent = AccessTools.Method(typeof(Landfall.Network.ClientSteamLobby), "UpdateCurrentLobby");
+		static readonly MethodInfo SetCurrent = AccessTools.Method(typeof(Landfall.Network.ClientSteamLobby), "UpdateCurrentLobby");
 		static readonly PropertyInfo IsOpen = AccessTools.Property(AccessTools.TypeByName("RWF.PrivateRoomHandler"), "IsOpen");
 		/// <summary>
 		/// True whenever a session is in any phase other than Idle, including Leaving; the Harmony
@@ -526,10 +526,10 @@ namespace SH {
 				element.minHeight = element.preferredHeight = main.barHeight;
 			}
 			// The GoBack component returns to the main page and also cancels any running session.
-			var exit = group.AddComponent<GoBack>();
-			exit.target = main;
-			exit.goBackEvent = new UnityEvent();
-			exit.goBackEvent.AddListener(CancelSetup);
+			var goBack = group.AddComponent<GoBack>();
+			goBack.target = main;
+			goBack.goBackEvent = new UnityEvent();
+			goBack.goBackEvent.AddListener(CancelSetup);
 			setup = panel.AddComponent<ListMenuPage>();
 			setup.barHeight = main.barHeight;
 			setup.firstSelected = start.GetComponent<ListMenuButton>();
