@@ -179,7 +179,7 @@ namespace SH
 		{
 			string file = Path.Combine(folder, "luxon", "luxon_server.exe");
 			using (FileStream stream = File.OpenRead(file))
-			using (var sha = System.Security.Cryptography.SHA256.Create())
+			using (var sha = SHA256.Create())
 				if (!string.Equals(BitConverter.ToString(sha.ComputeHash(stream)).Replace("-", ""), Expected, StringComparison.OrdinalIgnoreCase))
 					throw new InvalidDataException("Проверь файлы LuxonServer в моде SelfHosting.");
 			Port = FindPorts();
@@ -528,8 +528,8 @@ namespace SH
 			if (client.State == ClientState.Disconnected) throw new IOException("Соединение прервано. " + client.DisconnectedCause);
 			if (attempted || client.State != ClientState.ConnectedToMasterServer) return;
 			attempted = true;
-			if ((host ? !PhotonNetwork.CreateRoom(room, SessionSettings.Options(), null)
-				: !PhotonNetwork.JoinRoom(room)))
+			if (host ? !PhotonNetwork.CreateRoom(room, SessionSettings.Options(), null)
+				: !PhotonNetwork.JoinRoom(room))
 				throw new IOException("Не удалось открыть комнату.");
 		}
 		public void Dispose()
