@@ -29,7 +29,7 @@ namespace Tests
         }
 
         /// <summary>
-        /// Job 4 up to the LuxonServer check, in Russian: a missing server shows its IOException
+        /// Hosting up to the LuxonServer check, in Russian: a missing server shows its IOException
         /// text as it is, a file of another hash the generic text, and each time the plug-in is
         /// back in Idle.
         /// </summary>

@@ -10,7 +10,7 @@ namespace Tests
     public class JoinTests
     {
         /// <summary>
-        /// Job 5: a friend hosts a room of 8 on a running server stand-in with a host SteamRoom;
+        /// A friend hosts a room of 8 on a running server stand-in with a host SteamRoom;
         /// their invite makes the loaded plug-in join that room through GuestRoute and the Steam
         /// stand-in, and both sides count two players.
         /// </summary>
@@ -57,7 +57,7 @@ namespace Tests
         }
 
         /// <summary>
-        /// Job 8: while a session runs, a new invite is refused with a notice and the game's
+        /// While a session runs, a new invite is refused with a notice and the game's
         /// join-failure handler is skipped.
         /// </summary>
         [Fact]

@@ -11,7 +11,7 @@ namespace Tests
     public class LoadTests
     {
         /// <summary>
-        /// Job 1: with RoundsWithFriends 2.2.2 present the chainloader loads the plug-in, and its
+        /// With RoundsWithFriends 2.2.2 present the chainloader loads the plug-in, and its
         /// Awake runs through to the log line that says hosting is enabled.
         /// </summary>
         [Fact]
@@ -26,7 +26,7 @@ namespace Tests
         }
 
         /// <summary>
-        /// Job 12: unloading during a session leaves its lobby, removes the patches, the entry and
+        /// Unloading during a session leaves its lobby, removes the patches, the entry and
         /// the setup page, and gives the main group its padding back.
         /// </summary>
         [Fact]

@@ -18,7 +18,7 @@ namespace Tests
         }
 
         /// <summary>
-        /// Job 2: the first frame on the main page puts SELF HOSTING right after Online with the
+        /// The first frame on the main page puts SELF HOSTING right after Online with the
         /// group's padding grown by 72, the entry goes back there when another mod adds one after
         /// Online, and it opens the setup page that BACK and the back key leave again.
         /// </summary>
@@ -60,7 +60,7 @@ namespace Tests
         }
 
         /// <summary>
-        /// Job 3: Russian with a Cyrillic font and roundsru's setting on, English once the setting
+        /// Russian with a Cyrillic font and roundsru's setting on, English once the setting
         /// is switched off while running, and Russian from a Cyrillic fallback font alone.
         /// </summary>
         [Fact]

@@ -9,7 +9,7 @@ namespace Tests
     public class RegionTests
     {
         /// <summary>
-        /// Job 11: the first step out of Idle pauses the region selector and hides its toolbar and
+        /// The first step out of Idle pauses the region selector and hides its toolbar and
         /// panel; the end of the session, here the missing LuxonServer, enables it again.
         /// </summary>
         [Fact]

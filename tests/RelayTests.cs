@@ -13,7 +13,7 @@ namespace Tests
     public class RelayTests
     {
         /// <summary>
-        /// Job 6: a guest in the host's lobby connects to the host's SteamRoom on the virtual
+        /// A guest in the host's lobby connects to the host's SteamRoom on the virtual
         /// port; the guest client's first datagram, queued by its GuestRoute, reaches the host's
         /// loopback server port, and the server's answer comes back to the guest's SteamSocket.
         /// </summary>

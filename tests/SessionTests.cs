@@ -11,7 +11,7 @@ namespace Tests
     public class SessionTests
     {
         /// <summary>
-        /// Job 7: a guest on RoundsWithFriends' room page sees the session line and LEAVE ROOM, no
+        /// A guest on RoundsWithFriends' room page sees the session line and LEAVE ROOM, no
         /// invite button; leaving puts the page's buttons back.
         /// </summary>
         [Fact]
@@ -34,7 +34,7 @@ namespace Tests
         }
 
         /// <summary>
-        /// Job 9: the game's NetworkRestart during play leaves the lobby, lets Photon disconnect
+        /// The game's NetworkRestart during play leaves the lobby, lets Photon disconnect
         /// and returns to Idle, where the menu entry opens the setup page again.
         /// </summary>
         [Fact]
@@ -52,7 +52,7 @@ namespace Tests
         }
 
         /// <summary>
-        /// Job 10: data naming a room the server doesn't have ends the session with the server's
+        /// Data naming a room the server doesn't have ends the session with the server's
         /// refusal, and the lobby is left.
         /// </summary>
         [Fact]
